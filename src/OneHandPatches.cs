@@ -156,3 +156,29 @@ namespace WhiteKnuckle.OneHand
         }
     }
 }
+
+namespace WhiteKnuckle.OneHand
+{
+    using HarmonyLib;
+
+    /// <summary>
+    /// An add aimed at either hand goes to the chosen hand, or into the pocket numbered like the
+    /// requested hand when the chosen hand is full. The quick pocket the item came from is handed
+    /// from prefix to postfix through __state.
+    /// </summary>
+    [HarmonyPatch(typeof(Inventory), "AddItemToHand")]
+    static class ChosenHandAddPatch
+    {
+        static bool Prefix(Inventory __instance, Item item, ref ENT_Player.Hand hand, out int __state) { __state = -1; return !PatchContext.Inventory(__instance) || PatchContext.Session.Store.BeforeAdd(item, ref hand, out __state); }
+        static void Postfix(Inventory __instance, Item item, int __state) { if (PatchContext.Inventory(__instance)) PatchContext.Session.Store.AfterAdd(item, __state); }
+    }
+
+    [HarmonyPatch(typeof(HandItem_Piton), "Use")]
+    static class PitonPlacedPatch { static void Postfix(HandItem_Piton __instance) { var plugin = OneHandPlugin.Instance; if (plugin != null && plugin.Session.Active) plugin.StartCoroutine(plugin.FinishPiton(__instance)); } }
+
+    [HarmonyPatch(typeof(CL_SaveManager), "LoadSessionSave")]
+    static class SavedRunPatch { static void Postfix(CL_SaveManager.SessionSave save) { PatchContext.Session?.ReadSavedRun(save); } }
+
+    [HarmonyPatch(typeof(Inventory), "LoadFromSave")]
+    static class InventoryLoadedPatch { static void Postfix(Inventory __instance) { if (PatchContext.Inventory(__instance)) PatchContext.Session.InventoryLoaded(); } }
+}
