@@ -155,11 +155,6 @@ namespace WhiteKnuckle.OneHand
             return false;
         }
     }
-}
-
-namespace WhiteKnuckle.OneHand
-{
-    using HarmonyLib;
 
     /// <summary>
     /// An add aimed at either hand goes to the chosen hand, or into the pocket numbered like the
