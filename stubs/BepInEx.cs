@@ -65,7 +65,7 @@ namespace BepInEx.Configuration
             foreach (var line in File.ReadAllLines(path).Select(l => l.Trim()))
             {
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
-                else if (line.Contains("=") && !line.StartsWith("#")) stored[section + "." + line.Split('=')[0].Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (line.IndexOf('=') is var equals && equals > 0 && !line.StartsWith("#")) stored[section + "." + line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
             }
         }
 
