@@ -245,10 +245,13 @@ public class Inventory : MonoBehaviour
         var hand = item?.handItem?.hand;
         if (item == null || (hand != null && (hand.IsHanging() || hand.interactState != ENT_Player.InteractType.None))) return false;
         itemHands[handID].currentItem = null;
-        if (item.handItem != null) { item.handItem.gameObject.SetActive(false); Destroy(item.handItem.gameObject); item.handItem = null; }
+        Unhold(item);
         AddItemToInventoryCenter(item);
         return true;
     }
+
+    /// <summary>The hand object goes at once, so it runs no more this frame.</summary>
+    static void Unhold(Item item) { if (item.handItem == null) return; item.handItem.gameObject.SetActive(false); Destroy(item.handItem.gameObject); item.handItem = null; }
 
     public void AddItemToInventoryCenter(Item item) { if (!bagItems.Contains(item)) bagItems.Add(item); PushItemsApart(); }
 
@@ -271,7 +274,7 @@ public class Inventory : MonoBehaviour
         var player = FindObjectsByType<ENT_Player>(FindObjectsSortMode.None).FirstOrDefault();
         if (player == null) return;
         var items = itemHands.Select(h => h.currentItem).ToArray();
-        for (var i = 0; i < 2; i++) if (items[i] != null) { itemHands[i].currentItem = null; if (items[i].handItem != null) { items[i].handItem.gameObject.SetActive(false); Destroy(items[i].handItem.gameObject); items[i].handItem = null; } }
+        for (var i = 0; i < 2; i++) if (items[i] != null) { itemHands[i].currentItem = null; Unhold(items[i]); }
         for (var i = 0; i < 2; i++) if (items[i] != null) Hold(items[i], player.hands[1 - i]);
     }
 
@@ -358,7 +361,7 @@ public static class CL_SaveManager
         var inventory = Inventory.instance;
         savedSession = new SessionSave
         {
-            sessionFlags = CL_GameManager.gMan.sessionFlags.Select(f => new SessionFlag { name = f.name, state = f.state, data = f.data }).ToList(),
+            sessionFlags = Copy(CL_GameManager.gMan.sessionFlags),
             handItems = inventory.itemHands.Select(h => h.currentItem).ToArray(),
             pocketItems = inventory.pockets.Select(p => new List<Item>(p.pouch.pouchItems)).ToArray(),
             bagItems = new List<Item>(inventory.bagItems),
@@ -368,8 +371,9 @@ public static class CL_SaveManager
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void LoadSessionSave(SessionSave save)
     {
-        if (CL_GameManager.gMan != null) CL_GameManager.gMan.sessionFlags = save.sessionFlags.Select(f => new SessionFlag { name = f.name, state = f.state, data = f.data }).ToList();
+        if (CL_GameManager.gMan != null) CL_GameManager.gMan.sessionFlags = Copy(save.sessionFlags);
     }
+    static List<SessionFlag> Copy(List<SessionFlag> flags) { return flags.Select(f => new SessionFlag { name = f.name, state = f.state, data = f.data }).ToList(); }
 }
 
 public class AudioManager : MonoBehaviour
