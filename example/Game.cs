@@ -116,11 +116,13 @@ namespace WhiteKnuckle.OneHand.Example
             return string.Join("\n", after.Except(before).Concat(gone));
         }
 
+        /// <summary>The keys each key command presses together.</summary>
+        static readonly Dictionary<string, KeyCode[]> Keys = new Dictionary<string, KeyCode[]> {
+            { "tab", new[] { KeyCode.Tab } }, { "shift+tab", new[] { KeyCode.LeftShift, KeyCode.Tab } }, { "enter", new[] { KeyCode.Return } },
+            { "escape", new[] { KeyCode.Escape } }, { "back", new[] { KeyCode.Backspace } }, { "1", new[] { KeyCode.Alpha1 } }, { "2", new[] { KeyCode.Alpha2 } } };
+
         bool Run(string[] words)
         {
-            var keys = new Dictionary<string, KeyCode[]> {
-                { "tab", new[] { KeyCode.Tab } }, { "shift+tab", new[] { KeyCode.LeftShift, KeyCode.Tab } }, { "enter", new[] { KeyCode.Return } },
-                { "escape", new[] { KeyCode.Escape } }, { "back", new[] { KeyCode.Backspace } }, { "1", new[] { KeyCode.Alpha1 } }, { "2", new[] { KeyCode.Alpha2 } } };
             switch (words[0])
             {
                 case "show": return true;
@@ -128,7 +130,7 @@ namespace WhiteKnuckle.OneHand.Example
                 case "continue": Click("Continue"); return true;
                 case "menu": SceneManager.LoadSceneAsync("Menu"); EngineLoop.Step(); return true;
                 case "click": Click(words[1] == "back" ? "OneHand.Back" : words[1] == "right" ? "OneHand.Right" : "OneHand.Left"); return true;
-                case "key": if (!keys.TryGetValue(words[1], out var pressed)) return false; Press(pressed); return true;
+                case "key": if (!Keys.TryGetValue(words[1], out var pressed)) return false; Press(pressed); return true;
                 case "frames": for (var i = int.Parse(words[1], CultureInfo.InvariantCulture); i > 0; i--) EngineLoop.Step(); return true;
                 case "unload": UnityEngine.Object.Destroy(Plugin); EngineLoop.Step(); return true;
             }
