@@ -378,7 +378,7 @@ namespace WhiteKnuckle.OneHand
             Session = new OneHandSession(this);
             ui = new OneHandUi(this);
             harmony = new Harmony(Id);
-            try { harmony.PatchAll(typeof(OneHandPlugin).Assembly); PatchesReady = true; Logger.LogInfo("OneHand 0.2.5 patches installed. Built against the supplied White Knuckle Beta 0.61 assemblies."); }
+            try { harmony.PatchAll(typeof(OneHandPlugin).Assembly); PatchesReady = true; Logger.LogInfo("OneHand " + Version + " patches installed. Built against the supplied White Knuckle Beta 0.61 assemblies."); }
             catch (Exception ex) { harmony.UnpatchSelf(); Logger.LogError("OneHand could not install its patches; the challenge is disabled. " + ex); Tell("OneHand could not load. See LogOutput.log.", 30f); }
         }
 
