@@ -231,21 +231,21 @@ namespace WhiteKnuckle.OneHand
         internal void ReadSavedRun(CL_SaveManager.SessionSave save)
         {
             if (save == null || save.sessionFlags == null || Player == null) return;
-            var flag = save.sessionFlags.Find(f => f.name == RunFlag);
-            var sr = save.sessionFlags.Find(f => f.name == SlotFlag);
+            var runFlag = save.sessionFlags.Find(f => f.name == RunFlag);
+            var slotFlag = save.sessionFlags.Find(f => f.name == SlotFlag);
             // An invalid or missing slot flag leaves -1, meaning unknown.
             loadedSlot = -1;
             int saved;
-            if (sr != null && int.TryParse(sr.data, out saved) && saved >= 0 && saved <= 1) loadedSlot = saved;
+            if (slotFlag != null && int.TryParse(slotFlag.data, out saved) && saved >= 0 && saved <= 1) loadedSlot = saved;
             // Without the run flag, the session keeps the settings it got on attach.
-            if (flag == null) return;
+            if (runFlag == null) return;
             // Visuals are restored before the hand id may change, so a hand hidden under the old
             // choice does not stay hidden.
             RestoreVisuals();
-            Active = plugin.PatchesReady && flag.state;
-            int h;
+            Active = plugin.PatchesReady && runFlag.state;
+            int hand;
             // Hand data other than 0 or 1 is ignored, keeping the current hand.
-            if (int.TryParse(flag.data, out h) && (h == 0 || h == 1)) HandId = h;
+            if (int.TryParse(runFlag.data, out hand) && (hand == 0 || hand == 1)) HandId = hand;
             ApplyCapacity();
             Slots.Observe(null, -1);
             // A saved run with the mode off gets its pockets put back to their defaults.
