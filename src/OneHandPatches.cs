@@ -59,7 +59,7 @@ namespace WhiteKnuckle.OneHand
         /// <summary>
         /// One prefix covers both grab methods, blocking scripted grabs by the excluded hand.
         /// </summary>
-        static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        static IEnumerable<System.Reflection.MethodBase> TargetMethods()
         {
             yield return typeof(ENT_Player.Hand).GetMethod("GrabHold"); yield return typeof(ENT_Player.Hand).GetMethod("GrabTarget");
         }
@@ -93,13 +93,13 @@ namespace WhiteKnuckle.OneHand
         }
     }
 
-    [HarmonyPatch(typeof(ENT_Player), "GetLowestGripStrength", new System.Type[] { })]
+    [HarmonyPatch(typeof(ENT_Player), "GetLowestGripStrength", new Type[] { })]
     static class LowestGripPatch { static bool Prefix(ENT_Player __instance, ref float __result) { if (!PatchContext.Owner(__instance)) return true; __result = __instance.hands[PatchContext.Session.HandId].gripStrength; return false; } }
 
     /// <summary>
     /// The out handID is set to the chosen hand, so callers act on it.
     /// </summary>
-    [HarmonyPatch(typeof(ENT_Player), "GetLowestGripStrength", new System.Type[] { typeof(int) }, new ArgumentType[] { ArgumentType.Out })]
+    [HarmonyPatch(typeof(ENT_Player), "GetLowestGripStrength", new Type[] { typeof(int) }, new ArgumentType[] { ArgumentType.Out })]
     static class LowestGripWithIdPatch { static bool Prefix(ENT_Player __instance, ref int handID, ref float __result) { if (!PatchContext.Owner(__instance)) return true; handID = PatchContext.Session.HandId; __result = __instance.hands[handID].gripStrength; return false; } }
 
     [HarmonyPatch(typeof(ENT_Player), "GetAverageGripStrength")]

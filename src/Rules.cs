@@ -125,8 +125,8 @@ namespace WhiteKnuckle.OneHand
         /// <summary>
         /// Bound once through reflection to the player's non-public cutscene check.
         /// </summary>
-        private static readonly System.Func<ENT_Player, bool> InCutscene = (System.Func<ENT_Player, bool>)Delegate.CreateDelegate(
-            typeof(System.Func<ENT_Player, bool>), AccessTools.Method(typeof(ENT_Player), "IsInCutsceneMode", null, null));
+        private static readonly Func<ENT_Player, bool> InCutscene = (Func<ENT_Player, bool>)Delegate.CreateDelegate(
+            typeof(Func<ENT_Player, bool>), AccessTools.Method(typeof(ENT_Player), "IsInCutsceneMode", null, null));
         /// <summary>
         /// Run flag: state is whether the mode is on, data is the hand id. Slot flag: data is the
         /// equipped slot.
